@@ -71,7 +71,7 @@ public sealed class Installer {
       // or a volume root without a slash ("E:Games") both resolve through the
       // process's *current* directory - possibly a leftover from another drive.
       var driveRoot=Path.GetPathRoot(folder);
-      if (string.IsNullOrEmpty(driveRoot) || driveRoot.Length==1 || driveRoot.EndsWith(":")) throw new IOException("Choose a complete game folder path using Browse.");
+      if (string.IsNullOrEmpty(driveRoot) || (driveRoot.Length==1 && Path.DirectorySeparatorChar=='\\') || driveRoot.EndsWith(":")) throw new IOException("Choose a complete game folder path using Browse.");
       root=Path.GetFullPath(folder);
       // Trim only a path's own trailing separator; a filesystem root keeps it.
       if (root.Length>Path.GetPathRoot(root).Length) root=root.TrimEnd(Path.DirectorySeparatorChar);
