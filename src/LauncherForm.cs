@@ -36,8 +36,9 @@ public sealed class LauncherForm : Form {
       install.Enabled=true; uninstall.Enabled=play.Enabled=installed!=null;
     } catch (Exception e) { status.Text=e.Message; }
   }
+  void ShowError(Exception e) { MessageBox.Show(this,e.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Error); }
   void Run(Action action) {
-    try { action(); } catch (Exception e) { MessageBox.Show(this,e.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Error); }
+    try { action(); } catch (Exception e) { ShowError(e); }
     Check();
   }
   async void Install() {
@@ -46,7 +47,7 @@ public sealed class LauncherForm : Form {
     try {
       await Task.Run(()=>installer.Install(game,(percent,message)=>Invoke((Action)(()=>{ progress.Value=percent; status.Text=message; }))));
       if(installer.RetainedBackup!=null)MessageBox.Show(this,"Your previous files were kept in "+installer.RetainedBackup+".",Text);
-    } catch (Exception e) { MessageBox.Show(this,e.Message,Text,MessageBoxButtons.OK,MessageBoxIcon.Error); }
+    } catch (Exception e) { ShowError(e); }
     folder.Enabled=browse.Enabled=true; Check();
   }
 }
